@@ -66,3 +66,9 @@ public sealed class ManualClock : TimeProvider
 
     public override DateTimeOffset GetUtcNow() => Now;
 }
+
+/// <summary>Records each report as it comes, unlike Progress, which posts it to the synchronization context.</summary>
+public sealed class ListProgress<T> : List<T>, IProgress<T>
+{
+    public void Report(T value) => Add(value);
+}

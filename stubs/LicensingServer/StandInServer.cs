@@ -32,7 +32,16 @@ public static class StandInServer
         string keyId = "ed25519-" + Convert.ToHexString(RandomNumberGenerator.GetBytes(4)).ToLowerInvariant();
         var nonces = new ConcurrentDictionary<string, long>(StringComparer.Ordinal);
         var accounts = new Accounts();
-        ShopInfo shop = JsonSerializer.Deserialize<ShopInfo>(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "data", "shop.json")), ApiInfo.Json)!;
+        string data = Path.Combine(AppContext.BaseDirectory, "data");
+        ShopInfo shop = JsonSerializer.Deserialize<ShopInfo>(File.ReadAllBytes(Path.Combine(data, "shop.json")), ApiInfo.Json)!;
+        var updates = new UpdateFeed(data);
+        // Signs the update manifest and the diagnostics key; nothing here signs a package or a lease.
+        SignedEnvelope Sign(string kind, object payload)
+        {
+            byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(payload, ApiInfo.Json);
+            return new SignedEnvelope(kind, keyId, Convert.ToBase64String(bytes),
+                Convert.ToBase64String(SignatureAlgorithm.Ed25519.Sign(signingKey, bytes)));
+        }
 
         app.UseStatusCodePages(async sc =>
         {
@@ -61,6 +70,13 @@ public static class StandInServer
         api.MapPost("/auth/login", (LoginRequest r) => accounts.Login(r));
         api.MapPost("/auth/refresh", (RefreshRequest r) => accounts.Refresh(r));
         api.MapGet("/shop", () => Results.Json(shop, ApiInfo.Json));
+        api.MapGet("/version", (string? client, string? dll, int? engine) => Results.Json(updates.Version(client, dll, engine ?? 0), ApiInfo.Json));
+        api.MapGet("/updates", (string? channel) => channel == updates.Channel
+            ? Results.Json(Sign(EnvelopeKinds.Update, updates.Manifest(DateTime.UtcNow)), ApiInfo.Json)
+            : Error(404, "unknown_channel", "There is no such update channel."));
+        api.MapGet("/updates/{buildId:guid}/file", (Guid buildId) => updates.FileOf(buildId) is { } bytes
+            ? Results.Bytes(bytes, "application/octet-stream")
+            : Error(404, "unknown_build", "There is no such build."));
 
         RouteGroupBuilder user = api.MapGroup("").AddEndpointFilter(async (ic, next) =>
         {
