@@ -16,8 +16,8 @@ public static class StandInServer
 {
     private const int SkewSeconds = 300;
 
-    /// <summary>Starts the stand-in on the addresses of --urls and writes its handoff file
-    /// (setting Handoff, by default .stand-in/handoff.json).</summary>
+    /// <summary>Starts the stand-in on the addresses of --urls and writes its handoff file (setting
+    /// Handoff, by default .stand-in/handoff.json); uploads go to the folder of setting Diagnostics.</summary>
     public static async Task<WebApplication> StartAsync(string[] args)
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
@@ -35,6 +35,7 @@ public static class StandInServer
         string data = Path.Combine(AppContext.BaseDirectory, "data");
         ShopInfo shop = JsonSerializer.Deserialize<ShopInfo>(File.ReadAllBytes(Path.Combine(data, "shop.json")), ApiInfo.Json)!;
         var updates = new UpdateFeed(data);
+        var diagnostics = new DiagnosticsInbox(Path.GetFullPath(app.Configuration["Diagnostics"] ?? Path.Combine(".stand-in", "diagnostics")));
         // Signs the update manifest and the diagnostics key; nothing here signs a package or a lease.
         SignedEnvelope Sign(string kind, object payload)
         {
@@ -77,6 +78,7 @@ public static class StandInServer
         api.MapGet("/updates/{buildId:guid}/file", (Guid buildId) => updates.FileOf(buildId) is { } bytes
             ? Results.Bytes(bytes, "application/octet-stream")
             : Error(404, "unknown_build", "There is no such build."));
+        api.MapGet("/diagnostics/key", () => Results.Json(Sign(EnvelopeKinds.DiagnosticKey, diagnostics.KeyPayload), ApiInfo.Json));
 
         RouteGroupBuilder user = api.MapGroup("").AddEndpointFilter(async (ic, next) =>
         {
@@ -93,6 +95,7 @@ public static class StandInServer
             return Results.NoContent();
         });
         user.MapGet("/auth/me", (HttpContext ctx) => Results.Json(Accounts.Info(Caller(ctx)), ApiInfo.Json));
+        user.MapPost("/diagnostics/upload", (HttpContext ctx, DiagnosticUploadRequest r) => diagnostics.Upload(Caller(ctx), r));
         user.MapPost("/presence/heartbeat", (HttpContext ctx, HeartbeatRequest r) =>
         {
             accounts.Heartbeat(Caller(ctx), r);
