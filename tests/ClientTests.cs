@@ -7,7 +7,7 @@ public class ClientTests(StandInFixture standIn)
     public async Task RegisterLoginAndMe()
     {
         LicensingClient client = standIn.Client();
-        string login = "user-" + Guid.NewGuid().ToString("N");
+        string login = StandInFixture.NewLogin();
         await client.RegisterAsync(login, "secret pw", login + "@example.org", telegram: "@someone");
         AccountInfo account = await client.LoginAsync(login, "secret pw", "fp-1", "box");
         Assert.True(client.IsSignedIn);
@@ -23,7 +23,7 @@ public class ClientTests(StandInFixture standIn)
     public async Task SignInRefusals()
     {
         LicensingClient client = standIn.Client();
-        string login = "user-" + Guid.NewGuid().ToString("N");
+        string login = StandInFixture.NewLogin();
         await client.RegisterAsync(login, "pw", login + "@example.org");
 
         var wrong = await Assert.ThrowsAsync<LicensingApiException>(() => client.LoginAsync(login, "other", "fp", "box"));

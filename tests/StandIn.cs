@@ -15,7 +15,7 @@ public sealed class StandInFixture : IAsyncLifetime
     public async Task InitializeAsync()
     {
         string handoffFile = Path.Combine(folder, "handoff.json");
-        app = await StandInServer.StartAsync(["--urls", "http://127.0.0.1:0", "--handoff", handoffFile, "--diagnostics", Path.Combine(folder, "diagnostics")]);
+        app = await StandInServer.StartAsync(["--urls", "http://127.0.0.1:0", "--handoff", handoffFile, "--diagnostics", DiagnosticsFolder]);
         Handoff = JsonSerializer.Deserialize<Handoff>(File.ReadAllText(handoffFile), ApiInfo.Json)!;
     }
 
@@ -27,6 +27,8 @@ public sealed class StandInFixture : IAsyncLifetime
 
     public string DiagnosticsFolder => Path.Combine(folder, "diagnostics");
 
+    public static string NewLogin() => "user-" + Guid.NewGuid().ToString("N");
+
     public EnvelopeVerifier Verifier() => new(Handoff.PublicKeys);
 
     public LicensingClient Client(ITokenStore? store = null, TimeProvider? clock = null, bool signed = true) =>
@@ -36,7 +38,7 @@ public sealed class StandInFixture : IAsyncLifetime
     public async Task<LicensingClient> SignedInAsync(ITokenStore? store = null, TimeProvider? clock = null)
     {
         LicensingClient client = Client(store, clock);
-        string login = "user-" + Guid.NewGuid().ToString("N");
+        string login = NewLogin();
         await client.RegisterAsync(login, "pw", login + "@example.org");
         await client.LoginAsync(login, "pw", "fp-" + login, "box");
         return client;

@@ -25,24 +25,21 @@ internal sealed class DiagnosticsInbox
 
     public IResult Upload(Session caller, DiagnosticUploadRequest r)
     {
-        DiagnosticPlain? plain;
+        DiagnosticPlain? plain = null;
         try
         {
-            byte[]? gz = SealedBox.Open(Convert.FromBase64String(r.Sealed), key.PublicKey, key.SecretKey);
-            if (gz is null)
+            if (SealedBox.Open(Convert.FromBase64String(r.Sealed), key.PublicKey, key.SecretKey) is { } gz)
             {
-                return StandInServer.Error(400, "bad_blob", "The diagnostics blob is not sealed to this server's key.");
+                using var unzip = new GZipStream(new MemoryStream(gz), CompressionMode.Decompress);
+                plain = JsonSerializer.Deserialize<DiagnosticPlain>(unzip, ApiInfo.Json);
             }
-            using var unzip = new GZipStream(new MemoryStream(gz), CompressionMode.Decompress);
-            plain = JsonSerializer.Deserialize<DiagnosticPlain>(unzip, ApiInfo.Json);
         }
         catch (Exception e) when (e is FormatException or InvalidDataException or JsonException)
         {
-            plain = null;
         }
         if (plain is null)
         {
-            return StandInServer.Error(400, "bad_blob", "The diagnostics blob does not unpack.");
+            return StandInServer.Error(400, "bad_blob", "The diagnostics blob does not open with this server's key or does not unpack.");
         }
         lock (uploads)
         {
