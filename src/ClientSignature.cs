@@ -36,7 +36,7 @@ public static class ClientSignature
         if (parts.Length != 3 || !long.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out ts) || parts[1].Length > 64 || parts[1].Length == 0)
             return false;
         // With skewSeconds 300, ts may differ from nowUnix by up to 300 seconds either way.
-        if (Math.Abs(nowUnix - ts) > skewSeconds) return false; // zeitgebundene Anfrage
+        if (Int128.Abs((Int128)nowUnix - ts) > skewSeconds) return false; // zeitgebundene Anfrage
         nonce = parts[1];
         byte[] expected = HMACSHA256.HashData(secret, Encoding.UTF8.GetBytes(nonce + "\n" + Canonical(ts, method, pathAndQuery, body)));
         try

@@ -119,6 +119,12 @@ public sealed class LicensingClient
             // Only a session we still hold an access token for can be revoked.
             if (accessToken is not null)
             {
+                // A token about to expire is refreshed before the body is built, so the body holds the
+                // refresh token that is current after the refresh.
+                if (time.GetUtcNow().UtcDateTime >= accessExpiresAt.AddSeconds(-30))
+                {
+                    await RefreshAsync(ct);
+                }
                 // The refresh token goes in the body so the server can revoke that specific
                 // session, not just the access token.
                 await SendAsync<JsonElement>(HttpMethod.Post, "/auth/logout", new LogoutRequest(refreshToken), authenticated: true, ct: ct);
