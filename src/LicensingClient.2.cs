@@ -41,6 +41,8 @@ public sealed class LicensingClient
     public bool IsSignedIn => Account is not null && accessToken is not null;
     public bool HasStoredSession => !string.IsNullOrEmpty(refreshToken);
     public HttpClient Http => http;
+    /// <summary>No access token is held, or the one held is within 30 seconds of its expiry.</summary>
+    private bool AccessTokenDue => accessToken is null || time.GetUtcNow().UtcDateTime >= accessExpiresAt.AddSeconds(-30);
 
     // ---- auth ----
 
@@ -121,7 +123,7 @@ public sealed class LicensingClient
             {
                 // A token about to expire is refreshed before the body is built, so the body holds the
                 // refresh token that is current after the refresh.
-                if (time.GetUtcNow().UtcDateTime >= accessExpiresAt.AddSeconds(-30))
+                if (AccessTokenDue)
                 {
                     await RefreshAsync(ct);
                 }
@@ -271,7 +273,7 @@ public sealed class LicensingClient
         if (authenticated)
         {
             // Refresh ahead of the clock, so a token that is about to expire is not sent.
-            if (accessToken is null || time.GetUtcNow().UtcDateTime >= accessExpiresAt.AddSeconds(-30))
+            if (AccessTokenDue)
             {
                 await RefreshAsync(ct);
             }
