@@ -1,10 +1,5 @@
 using System;
-using System.Buffers.Binary;
 using System.Collections.Generic;
-using System.Formats.Tar;
-using System.Net.Http.Json;
-using System.Security.Cryptography;
-using System.Text.Json;
 
 namespace AmeisenBotX.Licensing;
 
