@@ -36,7 +36,7 @@ public static class ClientSignature
         if (parts.Length != 3 || !long.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out ts) || parts[1].Length > 64 || parts[1].Length == 0)
             return false;
         // With skewSeconds 300, ts may differ from nowUnix by up to 300 seconds either way.
-        if (Int128.Abs((Int128)nowUnix - ts) > skewSeconds) return false; // zeitgebundene Anfrage
+        if (Int128.Abs((Int128)nowUnix - ts) > skewSeconds) return false;
         nonce = parts[1];
         byte[] expected = HMACSHA256.HashData(secret, Encoding.UTF8.GetBytes(nonce + "\n" + Canonical(ts, method, pathAndQuery, body)));
         try
@@ -51,7 +51,7 @@ public static class ClientSignature
         }
     }
 
-    /// <summary>Liefert die rohen Schlüsselbytes aus einem Base64-Schlüssel; wenn der kein gültiges Base64 ist, UTF8-Bytes.</summary>
+    /// <summary>The raw key bytes of a Base64 key, or its UTF-8 bytes when it is not valid Base64.</summary>
     public static byte[] SecretBytes(string secret)
     {
         if (string.IsNullOrEmpty(secret)) return Array.Empty<byte>();

@@ -1,7 +1,7 @@
 namespace AmeisenBotX.Licensing;
 
 /// <summary>Persists only the refresh token (DPAPI blob on Windows,
-/// 0600 file elsewhere — spec 09). Never any other credential.</summary>
+/// 0600 file elsewhere). Never any other credential.</summary>
 public interface ITokenStore
 {
     /// <summary>

@@ -1,6 +1,6 @@
 namespace AmeisenBotX.Licensing;
 
-/// <summary>This build's rotation-engine compatibility (01g). Bump Version on
+/// <summary>This build's rotation-engine compatibility. Bump Version on
 /// any breaking change to the rotation schema or its Lua validation. Old
 /// clients then simply don't see newer server rotations ("engine_too_old").</summary>
 public static class RotationEngineInfo

@@ -5,7 +5,7 @@ namespace AmeisenBotX.Licensing;
 /// <summary>Server-rotation lifecycle for one signed-in user: allowlist →
 /// packages (verified) → lease heartbeat → package refresh on version bump.
 /// The ruleset is replaced atomically, so a failed refresh keeps the old
-/// one and an expired lease never corrupts it (spec 05).
+/// one and an expired lease never corrupts it.
 ///
 /// Failure model – the design's fail-mild rule: server rotations run while
 /// you're *logged in*. Once we verified you had your licenses, we keep
@@ -48,8 +48,8 @@ public sealed class ServerRotationSession(LicensingClient client, EnvelopeVerifi
     /// <summary>Pulls the allowlist, loads every rotation the engine can
     /// run, and atomically swaps the new set in. Returns the count; throws
     /// when something needed to decide (the allowlist itself) failed —
-    /// <see cref="LicensingApiException.Unauthorized"/> means the session is
-    /// dead and the app must go logged-out.</summary>
+    /// a <see cref="LicensingApiException"/> with status 401 means the session
+    /// is dead and the app must go logged-out.</summary>
     public async Task<int> RefreshAsync(CancellationToken ct = default)
     {
         var summaries = await client.AllowedRotationsAsync(ct);
@@ -84,8 +84,8 @@ public sealed class ServerRotationSession(LicensingClient client, EnvelopeVerifi
                 if (e.Error == "engine_too_old") KeepOld(next, old);
             }
             // Without connectivity we can't prove anything: keep the old
-            // copy and let the heartbeat loop extend or retire it (spec 05
-            // fail-mild) instead of emptying the picker.
+            // copy and let the heartbeat loop extend or retire it (fail-mild)
+            // instead of emptying the picker.
             catch (LicensingApiException) { KeepOld(next, old); }
         }
         // Keys missing from the new allowlist drop out here, and errors from earlier rounds are
@@ -129,7 +129,7 @@ public sealed class ServerRotationSession(LicensingClient client, EnvelopeVerifi
             catch (LicensingApiException e) { changed |= Remove(r.Info.Key, e.Error); }
         }
         if (changed) Changed?.Invoke();
-        // A bumped version means an edit to download and re-verify (spec 05a).
+        // A bumped version means an edit to download and re-verify.
         if (newVersion && any)
         {
             // A non-network failure here, such as Unauthorized, propagates out of this method and
@@ -140,13 +140,12 @@ public sealed class ServerRotationSession(LicensingClient client, EnvelopeVerifi
         return any;
     }
 
-    /// <summary>How many times a newer signed package replaced a loaded one
-    /// (spec 05a "Push update succeeds").</summary>
+    /// <summary>How many times a newer signed package replaced a loaded one.</summary>
     public int UpdatesApplied { get; private set; }
 
     /// <summary>Keep loaded rotations' leases fresh; package refresh on a
     /// version bump. Failures retry with capped backoff (1 s → doubling → 60 s) instead of
-    /// waiting the full interval (spec: "starting with 1 s retrying").</summary>
+    /// waiting the full interval.</summary>
     public async Task RunRenewLoopAsync(TimeSpan interval, CancellationToken ct)
     {
         var backoff = 1;
@@ -188,7 +187,7 @@ public sealed class ServerRotationSession(LicensingClient client, EnvelopeVerifi
     }
 }
 
-/// <summary>Presence payloads (07 §Presence).</summary>
+/// <summary>Presence payloads.</summary>
 public static class PresenceStates
 {
     public const string Launcher = "Launcher";
