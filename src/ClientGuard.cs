@@ -56,7 +56,7 @@ public sealed class ClientGuard
         // sent.
         var timestamp = time.GetUtcNow().ToUnixTimeSeconds();
         // TryAddWithoutValidation appends, so signing one request twice leaves two X-Sig values.
-        req.Headers.TryAddWithoutValidation("X-Sig",
+        req.Headers.TryAddWithoutValidation(ClientSignature.Header,
             ClientSignature.Make(secret, timestamp, ClientSignature.NewNonce(), req.Method.Method, pathAndQuery, body));
     }
 }

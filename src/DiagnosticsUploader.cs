@@ -34,7 +34,7 @@ public sealed class DiagnosticsUploaderOptions
     /// Applied to each decoded slice before it is packed, so nothing unredacted reaches the queue.
     /// </summary>
     public Func<string, string> Redact { get; init; } = s => s;
-    public Func<DiagnosticContext> Context { get; init; } = () => new DiagnosticContext(null, null, 1, null, null, null, null);
+    public Func<DiagnosticContext> Context { get; init; } = () => new DiagnosticContext(null, null, RotationEngineInfo.Version, null, null, null, null);
 }
 
 /// <summary>Packs log files into GZip-compressed JSON batches sealed to the server's key
@@ -197,7 +197,7 @@ public sealed class DiagnosticsUploader
                 SignedEnvelope env = await client.DiagnosticKeyAsync(ct);
                 // A key is adopted only from an envelope that verifies for "diagkey" and has
                 // Format 1; otherwise the cached key stays.
-                if (verifier.TryOpen(env, "diagkey", out byte[] payload, out _)
+                if (verifier.TryOpen(env, EnvelopeKinds.DiagnosticKey, out byte[] payload, out _)
                     && JsonSerializer.Deserialize<DiagnosticKeyPayload>(payload, ApiInfo.Json) is { Format: 1 } k)
                 { st.KeyId = k.KeyId; st.PublicKey = k.PublicKey; }
             }

@@ -91,7 +91,7 @@ public sealed class EnvelopeVerifier
     {
         // The signature is checked first, so every field check below runs only on a payload the
         // server signed.
-        if (!TryOpen(envelope, "package", out var bytes, out var error))
+        if (!TryOpen(envelope, EnvelopeKinds.Package, out var bytes, out var error))
         {
             return VerifyResult<PackagePayload>.Fail(error);
         }
@@ -150,7 +150,7 @@ public sealed class EnvelopeVerifier
     public VerifyResult<LeasePayload> VerifyLease(SignedEnvelope envelope, Guid userId, Guid deviceId,
         string rotationKey, DateTime nowUtc)
     {
-        if (!TryOpen(envelope, "lease", out var bytes, out var error))
+        if (!TryOpen(envelope, EnvelopeKinds.Lease, out var bytes, out var error))
         {
             return VerifyResult<LeasePayload>.Fail(error);
         }
@@ -186,7 +186,7 @@ public sealed class EnvelopeVerifier
 
     public VerifyResult<UpdateManifestPayload> VerifyUpdateManifest(SignedEnvelope envelope, string channel, DateTime nowUtc)
     {
-        if (!TryOpen(envelope, "update", out var bytes, out var error))
+        if (!TryOpen(envelope, EnvelopeKinds.Update, out var bytes, out var error))
         {
             return VerifyResult<UpdateManifestPayload>.Fail(error);
         }
