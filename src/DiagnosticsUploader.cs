@@ -44,7 +44,7 @@ public sealed class DiagnosticsUploader
     private const string PacketExtension = ".sealed";
     private readonly LicensingClient client;
     private readonly EnvelopeVerifier verifier;
-    private readonly DiagnosticsUploaderOptions o;
+    private readonly DiagnosticsUploaderOptions options;
     /// <summary>
     /// Serializes RunOnceAsync so collection and upload never run concurrently within this
     /// instance.
@@ -52,11 +52,11 @@ public sealed class DiagnosticsUploader
     private readonly SemaphoreSlim gate = new(1, 1);
     private readonly TimeProvider time;
 
-    public DiagnosticsUploader(LicensingClient client, EnvelopeVerifier verifier, DiagnosticsUploaderOptions o, TimeProvider? clock = null)
-    { this.client = client; this.verifier = verifier; this.o = o; time = clock ?? TimeProvider.System; }
+    public DiagnosticsUploader(LicensingClient client, EnvelopeVerifier verifier, DiagnosticsUploaderOptions options, TimeProvider? clock = null)
+    { this.client = client; this.verifier = verifier; this.options = options; time = clock ?? TimeProvider.System; }
 
-    private string StateFile => Path.Combine(o.QueueFolder, "state.json");
-    public int QueueCount => Directory.Exists(o.QueueFolder) ? Directory.GetFiles(o.QueueFolder, "*" + PacketExtension).Length : 0;
+    private string StateFile => Path.Combine(options.QueueFolder, "state.json");
+    public int QueueCount => Directory.Exists(options.QueueFolder) ? Directory.GetFiles(options.QueueFolder, "*" + PacketExtension).Length : 0;
 
     public async Task<(int packed, int sent, bool ok)> RunOnceAsync(CancellationToken ct = default)
     {
@@ -89,19 +89,19 @@ public sealed class DiagnosticsUploader
 
     public async Task<int> CollectAsync(CancellationToken ct = default)
     {
-        if (!Directory.Exists(o.LogFolder)) { return 0; }
-        Directory.CreateDirectory(o.QueueFolder);
+        if (!Directory.Exists(options.LogFolder)) { return 0; }
+        Directory.CreateDirectory(options.QueueFolder);
         var st = LoadState();
         byte[]? serverKey = await ServerKeyAsync(st, ct);
         if (serverKey is null) { return 0; }   // device data goes nowhere without a verified key
 
-        string? current = o.CurrentFile();
+        string? current = options.CurrentFile();
         DateTime now = time.GetUtcNow().UtcDateTime;
         // LastChunkAt starts at DateTime.MinValue, so the first run always chunks the active file.
-        bool chunkDue = now - st.LastChunkAt >= o.ChunkInterval;
+        bool chunkDue = now - st.LastChunkAt >= options.ChunkInterval;
         int packed = 0;
         // Ordinal name order.
-        var files = new DirectoryInfo(o.LogFolder).GetFiles("rotation-*.log").OrderBy(f => f.Name, StringComparer.Ordinal).ToList();
+        var files = new DirectoryInfo(options.LogFolder).GetFiles("rotation-*.log").OrderBy(f => f.Name, StringComparer.Ordinal).ToList();
         foreach (FileInfo file in files)
         {
             // Paths are compared case-insensitively after normalising, because CurrentFile may
@@ -121,13 +121,13 @@ public sealed class DiagnosticsUploader
             int p = 0;
             while (p < bytes.Length)
             {
-                int len = Math.Min(o.MaxPlainBytes, bytes.Length - p);
+                int len = Math.Min(options.MaxPlainBytes, bytes.Length - p);
                 // cut at the last newline inside the slice, if there is one
                 if (p + len < bytes.Length) { int nl = Array.LastIndexOf(bytes, (byte)'\n', p + len - 1, len); len = nl > p ? nl - p + 1 : len; }
                 // "file" marks the final slice of a non-active file; slices of the active file are
                 // always "chunk".
                 bool fin = !isCurrent && p + len == bytes.Length;
-                string text = o.Redact(Encoding.UTF8.GetString(bytes, p, len));
+                string text = options.Redact(Encoding.UTF8.GetString(bytes, p, len));
                 Enqueue(Pack(text, file.Name, fin ? "file" : "chunk", now), serverKey);
                 p += len;
                 from += len;
@@ -148,7 +148,7 @@ public sealed class DiagnosticsUploader
 
     private byte[] Pack(string text, string fileName, string kind, DateTime now)
     {
-        DiagnosticContext c = o.Context();
+        DiagnosticContext c = options.Context();
         var p = new DiagnosticPlain(1, kind, fileName, now, c.ClientVersion, c.DllVersion, c.EngineVersion, c.RotationKey, c.RotationVersion, c.Class, c.Spec, text);
         using var ms = new MemoryStream();
         using (var gz = new GZipStream(ms, CompressionLevel.Optimal, leaveOpen: true)) { JsonSerializer.Serialize(gz, p, ApiInfo.Json); }
@@ -159,7 +159,7 @@ public sealed class DiagnosticsUploader
     private void Enqueue(byte[] gz, byte[] serverKey)
     {
         string name = Convert.ToHexString(SHA256.HashData(gz));
-        string path = Path.Combine(o.QueueFolder, name + PacketExtension);
+        string path = Path.Combine(options.QueueFolder, name + PacketExtension);
         if (File.Exists(path)) { return; }
         // Writing to .tmp and then renaming means the *.sealed scans never see a half-written
         // packet.
@@ -171,9 +171,9 @@ public sealed class DiagnosticsUploader
     {
         // Sorted newest first, so once the running totals exceed a limit, only older packets are
         // deleted.
-        var files = new DirectoryInfo(o.QueueFolder).GetFiles("*" + PacketExtension).OrderByDescending(f => f.CreationTimeUtc).ToList();
+        var files = new DirectoryInfo(options.QueueFolder).GetFiles("*" + PacketExtension).OrderByDescending(f => f.CreationTimeUtc).ToList();
         long bytes = 0; int count = 0;
-        foreach (FileInfo f in files) { bytes += f.Length; count++; if (bytes > o.MaxQueueBytes || count > o.MaxQueueFiles) { f.Delete(); } }
+        foreach (FileInfo f in files) { bytes += f.Length; count++; if (bytes > options.MaxQueueBytes || count > options.MaxQueueFiles) { f.Delete(); } }
     }
 
     private static byte[] ReadFrom(string path, long offset)
@@ -212,11 +212,11 @@ public sealed class DiagnosticsUploader
     public async Task<(int sent, bool ok)> SendQueueAsync(CancellationToken ct = default)
     {
         // Not being signed in counts as success, so the caller does not back off.
-        if (!Directory.Exists(o.QueueFolder) || !client.IsSignedIn) { return (0, true); }
+        if (!Directory.Exists(options.QueueFolder) || !client.IsSignedIn) { return (0, true); }
         int sent = 0;
         // Sent oldest first; the first retryable error stops the pass, leaving later packets for
         // the next run.
-        foreach (FileInfo f in new DirectoryInfo(o.QueueFolder).GetFiles("*" + PacketExtension).OrderBy(f => f.CreationTimeUtc))
+        foreach (FileInfo f in new DirectoryInfo(options.QueueFolder).GetFiles("*" + PacketExtension).OrderBy(f => f.CreationTimeUtc))
         {
             string id = Path.GetFileNameWithoutExtension(f.Name);
             try

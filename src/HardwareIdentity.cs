@@ -148,9 +148,9 @@ public static class HardwareIdentity
 
         // The raw SMBIOS data has a header whose bytes 4-7 give the table length, followed by the
         // table from byte 8. The limit also caps a length that claims more than was returned.
-        var data = BitConverter.ToInt32(buf, 4);
+        var tableLength = BitConverter.ToInt32(buf, 4);
         var offset = 8;
-        var limit = Math.Min(buf.Length, 8 + data);
+        var limit = Math.Min(buf.Length, 8 + tableLength);
 
         string system = string.Empty, product = string.Empty, baseboard = string.Empty, bios = string.Empty;
 

@@ -104,7 +104,7 @@ public sealed class ServerRotationSession(LicensingClient client, EnvelopeVerifi
     /// verdicts (and an emptied allowlist) retire the affected key.</summary>
     public async Task<bool> RenewAllAsync(CancellationToken ct = default)
     {
-        var any = true;
+        var reachable = true;
         var changed = false;
         var newVersion = false;
         // Iterates a snapshot, so Remove below changes only the live dictionary.
@@ -125,19 +125,19 @@ public sealed class ServerRotationSession(LicensingClient client, EnvelopeVerifi
                 }
                 else changed |= Remove(r.Info.Key, v.Error);
             }
-            catch (LicensingApiException e) when (e.Status == 0) { any = false; } // network down
+            catch (LicensingApiException e) when (e.Status == 0) { reachable = false; } // network down
             catch (LicensingApiException e) { changed |= Remove(r.Info.Key, e.Error); }
         }
         if (changed) Changed?.Invoke();
         // A bumped version means an edit to download and re-verify.
-        if (newVersion && any)
+        if (newVersion && reachable)
         {
             // A non-network failure here, such as Unauthorized, propagates out of this method and
             // ends the renew loop.
             try { await RefreshAsync(ct); UpdatesApplied++; }
-            catch (LicensingApiException e) when (e.Status == 0) { any = false; }
+            catch (LicensingApiException e) when (e.Status == 0) { reachable = false; }
         }
-        return any;
+        return reachable;
     }
 
     /// <summary>How many times a newer signed package replaced a loaded one.</summary>
