@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace AmeisenBotX.Licensing.Tests;
 
 [Collection(nameof(StandInFixture))]
